@@ -789,7 +789,7 @@ namespace VisiQuickWebLink
         /// where the first mismatch is. An empty value on either side never matches, so an empty
         /// AdminToken disables admin access.
         /// </summary>
-        private static bool FixedTimeEquals(string left, string right)
+        internal static bool FixedTimeEquals(string left, string right)
         {
             if (String.IsNullOrEmpty(left) || String.IsNullOrEmpty(right))
             {

@@ -1117,7 +1117,7 @@ namespace VisiQuickWebLink
             }
         }
 
-        private static bool IsTrueText(string value)
+        internal static bool IsTrueText(string value)
         {
             return String.Equals(value, "1", StringComparison.OrdinalIgnoreCase)
                 || String.Equals(value, "true", StringComparison.OrdinalIgnoreCase)

@@ -549,7 +549,7 @@ namespace VisiQuickWebLink
             {
                 // The handle is created on the STA thread that later runs the message loop,
                 // because a window receives messages only on its creating thread.
-                CreateHandle(new CreateParams());
+                CreateHandle(new CreateParams { Caption = "" });
                 // Lets WM_COPYDATA through the message filter so a sender at a different integrity
                 // level can deliver it. A failure here is ignored and the window stays usable for
                 // senders at the same level.

@@ -466,7 +466,7 @@ namespace VisiQuickWebLink
             y += 30;
         }
 
-        private static Icon LoadSetupIcon()
+        internal static Icon LoadSetupIcon()
         {
             // Falls back to the system application icon when the resource is not embedded under
             // this name.
