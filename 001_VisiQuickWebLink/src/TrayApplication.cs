@@ -33,7 +33,6 @@ namespace VisiQuickWebLink
             _icon = new NotifyIcon();
             _icon.Icon = SetupForm.LoadSetupIcon();
             _icon.ContextMenuStrip = menu;
-            _icon.DoubleClick += delegate { ShowLog(); };
             _icon.Visible = true;
             UpdateStatus();
         }
@@ -59,7 +58,11 @@ namespace VisiQuickWebLink
             text.ScrollBars = ScrollBars.Both;
             text.WordWrap = false;
             text.Dock = DockStyle.Fill;
-            text.Lines = new System.Collections.Generic.List<string>(_server.SnapshotLogs()).ToArray();
+            // Each line ends in a newline, so that appended lines start on a line of their own.
+            foreach (string line in _server.SnapshotLogs())
+            {
+                text.AppendText(line + Environment.NewLine);
+            }
             form.Controls.Add(text);
             EventHandler<LogEventArgs> append = delegate(object sender, LogEventArgs e)
             {

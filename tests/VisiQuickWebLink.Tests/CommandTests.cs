@@ -142,13 +142,26 @@ namespace VisiQuickWebLink.Tests
         }
 
         [Fact]
-        public void ReadCommandWithoutWarmUpWhileVisiQuickIsNotRunningIs503()
+        public void ReadCommandNeedsWarmUpWhileVisiQuickIsNotRunning()
         {
             int port = Start(false);
             int status;
-            Dictionary<string, object> result = TestSupport.Post(port, "{\"From\":\"Practice-1\",\"Cmd\":\"GetImageList\",\"PatientID\":\"P1\"}", out status);
+            string request = "{\"From\":\"Practice-1\",\"Cmd\":\"GetImageList\",\"PatientID\":\"P1\"}";
+            Dictionary<string, object> result = TestSupport.Post(port, request, out status);
             Assert.Equal(503, status);
             Assert.Equal(-503, result["LinkResultCode"]);
+
+            _server.Dispose();
+            _server = new WebLinkHttpServer(Path.Combine(_root, "VisiQuickWebLink.ini"), TestSupport.StandInConfig(TestSupport.NewTempDir(), true));
+            _server.Start();
+            port = _server.Config.Port;
+            for (int i = 0; i < 100 && !String.Join("\n", _server.SnapshotLogs()).Contains("Warm-up: VQDDE initialized"); i++)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            result = TestSupport.Post(port, request, out status);
+            Assert.Equal(200, status);
+            Assert.Equal(0, result["LinkResultCode"]);
         }
 
         [Fact]
