@@ -172,6 +172,14 @@ static void free_ids(char **ids, int count)
         free(ids[i]);
 }
 
+static int image_count(const char *id)
+{
+    char *ids[MAX_IMAGES];
+    int count = list_images(id, ids);
+    free_ids(ids, count);
+    return count;
+}
+
 static int search_photo_ids(const char *id, const char *search)
 {
     char *ids[MAX_IMAGES];
@@ -263,14 +271,12 @@ static unsigned char *read_image(const char *id, const char *search, int by_id, 
 }
 
 /* An accepted getimage whose image is not found sends nothing, as the imaging program does. */
-static int get_image(const char *command, const char *id)
+static int get_image(const char *command, const char *id, const char *search)
 {
     char value[256];
-    char search[256];
     int size = 0;
     field(command, "10", value, sizeof value);
     int flags = atoi(value);
-    field(command, "201", search, sizeof search);
     unsigned char *data = read_image(id, search, (flags & 0x02) != 0, &size);
     if (data == NULL)
         return ok("");
@@ -290,8 +296,6 @@ int VISI_COMMAND(const char *command)
     char id[256];
     char search[256];
     char text[512];
-    char *ids[MAX_IMAGES];
-    int count;
 
     if (!initialized)
         return fail("VQDDE is not initialized");
@@ -309,9 +313,7 @@ int VISI_COMMAND(const char *command)
     if (strcasecmp(name, "getxrayinfo") == 0) {
         if (patient[0] == '\0')
             return fail("No patient is selected");
-        count = list_images(patient, ids);
-        free_ids(ids, count);
-        snprintf(text, sizeof text, "PatientID=%s;ImageCount=%d", patient, count);
+        snprintf(text, sizeof text, "PatientID=%s;ImageCount=%d", patient, image_count(patient));
         return ok(text);
     }
     if (strcasecmp(name, "newpat") != 0 && strcasecmp(name, "newphoto") != 0 && strcasecmp(name, "searchphotoids") != 0
@@ -329,10 +331,8 @@ int VISI_COMMAND(const char *command)
     if (strcasecmp(name, "searchphotoids") == 0)
         return search_photo_ids(id, search);
     if (strcasecmp(name, "searchtstatus") == 0) {
-        count = list_images(id, ids);
-        free_ids(ids, count);
-        snprintf(text, sizeof text, "%d", count);
+        snprintf(text, sizeof text, "%d", image_count(id));
         return ok(text);
     }
-    return get_image(command, id);
+    return get_image(command, id, search);
 }

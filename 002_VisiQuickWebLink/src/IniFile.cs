@@ -13,38 +13,15 @@ namespace VisiQuickWebLink
     {
         /// <summary>
         /// An absent file or section gives an empty dictionary, so callers fall back to their
-        /// defaults. Lines starting with ';' or '#' are comments, as in vqdde32.ini.
+        /// defaults. It parses as the bridge parses vqdde32.ini: ';' and '#' start comments.
         /// </summary>
         public static Dictionary<string, string> Read(string path, string section)
         {
-            Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (String.IsNullOrEmpty(path) || !File.Exists(path))
             {
-                return values;
+                return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             }
-
-            bool inSection = false;
-            string[] lines = File.ReadAllLines(path);
-            for (int i = 0; i < lines.Length; i++)
-            {
-                string line = lines[i].Trim();
-                if (String.IsNullOrEmpty(line) || line.StartsWith(";") || line.StartsWith("#"))
-                {
-                    continue;
-                }
-                string header = SectionName(line);
-                if (header != null)
-                {
-                    inSection = String.Equals(header, section, StringComparison.OrdinalIgnoreCase);
-                    continue;
-                }
-                int equals = line.IndexOf('=');
-                if (inSection && equals > 0)
-                {
-                    values[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
-                }
-            }
-            return values;
+            return VisiQuickBridge.GetSection(VisiQuickBridge.ParseIniSections(File.ReadAllLines(path)), section);
         }
 
         public static string Get(Dictionary<string, string> values, string key, string fallback)

@@ -412,25 +412,18 @@ namespace VisiQuickWebLink
                 }
             }
 
-            List<VqddeProcessUse> uses = FindVqddeProcessUses(targetDll, webLinkName);
-            for (int i = 0; i < uses.Count; i++)
+            foreach (KeyValuePair<int, VqddeProcessUse> use in FindVqddeProcessUses(targetDll, webLinkName))
             {
-                if (!uses[i].AllowKill)
+                if (!use.Value.AllowKill)
                 {
-                    log.Error(uses[i].Reason);
+                    log.Error(use.Value.Reason);
                     return false;
                 }
-                log.Write(uses[i].Reason + "; ending it");
-                foreach (Process process in Process.GetProcessesByName(uses[i].ProcessName))
+                log.Write(use.Value.Reason + "; ending it");
+                using (Process process = Process.GetProcessById(use.Key))
                 {
-                    using (process)
-                    {
-                        if (process.Id != Process.GetCurrentProcess().Id && UsesModule(process, targetDll))
-                        {
-                            process.Kill();
-                            process.WaitForExit(10000);
-                        }
-                    }
+                    process.Kill();
+                    process.WaitForExit(10000);
                 }
             }
             return true;
@@ -482,9 +475,12 @@ namespace VisiQuickWebLink
             }
         }
 
-        private static List<VqddeProcessUse> FindVqddeProcessUses(string targetDll, string webLinkName)
+        /// <summary>
+        /// Keyed by process id, so that a process to end is not looked up a second time.
+        /// </summary>
+        private static Dictionary<int, VqddeProcessUse> FindVqddeProcessUses(string targetDll, string webLinkName)
         {
-            List<VqddeProcessUse> uses = new List<VqddeProcessUse>();
+            Dictionary<int, VqddeProcessUse> uses = new Dictionary<int, VqddeProcessUse>();
             int ownId = Process.GetCurrentProcess().Id;
             foreach (Process process in Process.GetProcesses())
             {
@@ -499,7 +495,7 @@ namespace VisiQuickWebLink
                     use.ProcessName = process.ProcessName;
                     use.AllowKill = String.Equals(process.ProcessName, webLinkName, StringComparison.OrdinalIgnoreCase);
                     use.Reason = "Process " + process.ProcessName + " (" + process.Id.ToString(CultureInfo.InvariantCulture) + ") uses " + targetDll;
-                    uses.Add(use);
+                    uses[process.Id] = use;
                 }
             }
             return uses;

@@ -988,7 +988,7 @@ namespace VisiQuickWebLink
             return settings;
         }
 
-        private static Dictionary<string, Dictionary<string, string>> ParseIniSections(string[] lines)
+        internal static Dictionary<string, Dictionary<string, string>> ParseIniSections(string[] lines)
         {
             // Keys that appear before any section header go into the "" section. Duplicate keys
             // keep the last value, and section and key names are compared case-insensitively.
@@ -1026,7 +1026,7 @@ namespace VisiQuickWebLink
             return sections;
         }
 
-        private static Dictionary<string, string> GetSection(Dictionary<string, Dictionary<string, string>> sections, string name)
+        internal static Dictionary<string, string> GetSection(Dictionary<string, Dictionary<string, string>> sections, string name)
         {
             Dictionary<string, string> section;
             if (sections.TryGetValue(name, out section))
