@@ -261,9 +261,9 @@ namespace VisiQuickWebLink
             AddOption(optionsPanel, _shortcut, "Create desktop shortcut", _optionToolTip, "", ref optionY);
             AddOption(optionsPanel, _startNow, "Start WebLink after installation", _optionToolTip, "", ref optionY);
 
-            Button ok = new Button(); ok.Text = "Install"; ok.Left = 480; ok.Top = 462; ok.Width = 95; ok.DialogResult = DialogResult.OK;
-            // The OK button's DialogResult closes the dialog unless this handler resets
-            // DialogResult to None.
+            Button ok = new Button(); ok.Text = "Install"; ok.Left = 480; ok.Top = 462; ok.Width = 95;
+            // The Install button has no DialogResult: this handler sets DialogResult to OK, and so
+            // closes the dialog, only once every check has passed.
             ok.Click += ValidateBeforeInstall;
             Button cancel = new Button(); cancel.Text = "Cancel"; cancel.Left = 585; cancel.Top = 462; cancel.Width = 90; cancel.DialogResult = DialogResult.Cancel;
 
@@ -321,8 +321,8 @@ namespace VisiQuickWebLink
         }
 
         /// <summary>
-        /// Runs before the dialog closes. Setting DialogResult to None keeps the form open on the
-        /// first failed check.
+        /// Closes the dialog with OK only when every check passes; the first failed check warns and
+        /// leaves DialogResult at None, so the form stays open with what was typed.
         /// </summary>
         private void ValidateBeforeInstall(object sender, EventArgs e)
         {
@@ -361,7 +361,10 @@ namespace VisiQuickWebLink
             {
                 MessageBox.Show(this, "Enter the link identifier.", "VisiQuick WebLink Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 DialogResult = DialogResult.None;
+                return;
             }
+
+            DialogResult = DialogResult.OK;
         }
 
         private static Button BrowseButton(TextBox target)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -181,6 +182,58 @@ namespace VisiQuickWebLink.Tests
                 Assert.True(rebuilt.Has("NoTlsBinding"));
                 Assert.True(rebuilt.Has("NoRegisterConfig"));
                 Assert.False(rebuilt.Has("NoStopExisting"));
+            }
+        }
+
+        /// <summary>
+        /// Install with the identifier empty must warn and leave the dialog open with its fields;
+        /// typed in, Install closes it with OK. A timer answers the warning as the user would.
+        /// </summary>
+        [Fact]
+        public void SetupFormStaysOpenOnAFailedCheckAndClosesWithOkOnceValid()
+        {
+            using (SetupForm form = new SetupForm(new ArgParser(new string[] { "/VisiQuickDir=" + _visiQuick }), "", null))
+            {
+                Button install = null;
+                TextBox identifier = null;
+                foreach (Control control in form.Controls)
+                {
+                    if (control is Button && control.Text == "Install") install = (Button)control;
+                    if (control is TableLayoutPanel) identifier = (TextBox)((TableLayoutPanel)control).GetControlFromPosition(1, 3);
+                }
+                int warnings = 0;
+                bool openAfterWarning = false;
+                int ticks = 0;
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+                timer.Interval = 200;
+                timer.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms)
+                    {
+                        if (open != form && open.Text == form.Text)
+                        {
+                            warnings++;
+                            open.Close();
+                            return;
+                        }
+                    }
+                    if (warnings == 1 && !openAfterWarning)
+                    {
+                        openAfterWarning = form.Visible && identifier.Text.Length == 0 && new ArgParser(form.BuildArgs()).Get("VisiQuickDir", "") == _visiQuick;
+                        identifier.Text = "Practice-1";
+                        install.PerformClick();
+                    }
+                    else if (++ticks > 50)
+                    {
+                        form.Close();
+                    }
+                };
+                form.Shown += delegate { timer.Start(); install.PerformClick(); };
+                DialogResult result = form.ShowDialog();
+                timer.Dispose();
+                Assert.Equal(1, warnings);
+                Assert.True(openAfterWarning);
+                Assert.Equal(DialogResult.OK, result);
             }
         }
 
