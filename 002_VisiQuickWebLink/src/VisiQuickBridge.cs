@@ -705,8 +705,12 @@ namespace VisiQuickWebLink
             // The first load attempt uses the INI/base directory as the DLL directory. If that
             // fails and the working directory exists, a second attempt uses that directory
             // instead. The result code is -9001000 minus the Win32 error, so error 126 becomes
-            // -9001126.
-            _dllHandle = LoadLibrary(dllPath);
+            // -9001126. A library still loaded from an earlier failed init is reused, so its
+            // handle is not overwritten.
+            if (_dllHandle == IntPtr.Zero)
+            {
+                _dllHandle = LoadLibrary(dllPath);
+            }
             if (_dllHandle == IntPtr.Zero)
             {
                 int firstError = Marshal.GetLastWin32Error();
@@ -780,7 +784,7 @@ namespace VisiQuickWebLink
 
                 // Only a non-negative init result marks the bridge as initialized and starts the
                 // retry window. A negative result leaves the DLL loaded but uninitialized, so the
-                // next call runs the path setup and LoadLibrary again.
+                // next call runs the path setup and the init again on the loaded DLL.
                 if (initResult >= 0)
                 {
                     _initialized = true;

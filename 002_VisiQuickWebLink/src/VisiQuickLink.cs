@@ -676,13 +676,17 @@ namespace VisiQuickWebLink
 
             if (_thread != null && _thread.IsAlive)
             {
-                // Waits at most 3 seconds. The events are closed afterwards even if the thread has
-                // not ended.
+                // Waits at most 3 seconds.
                 try { _thread.Join(3000); } catch { }
             }
 
-            _ready.Close();
-            _received.Close();
+            // A thread still creating its window sets both events later, so they are left open
+            // for it then.
+            if (_thread == null || !_thread.IsAlive)
+            {
+                _ready.Close();
+                _received.Close();
+            }
         }
 
         private static byte[] CopyPayload(COPYDATASTRUCT cds)

@@ -398,14 +398,14 @@ namespace VisiQuickWebLink
                     using (SaveFileDialog dialog = new SaveFileDialog())
                     {
                         dialog.Filter = "INI files (*.ini)|*.ini|All files (*.*)|*.*";
-                        // Defaults the file name to VisiQuickWebLink.ini when the box is empty or
-                        // ends in a separator.
-                        dialog.FileName = String.IsNullOrEmpty(Path.GetFileName(target.Text)) ? "VisiQuickWebLink.ini" : Path.GetFileName(target.Text);
                         string initialDir = "";
                         try
                         {
-                            // Invalid text leaves the initial directory unset rather than throwing
-                            // inside the click handler.
+                            // Defaults the file name to VisiQuickWebLink.ini when the box is empty or
+                            // ends in a separator.
+                            dialog.FileName = String.IsNullOrEmpty(Path.GetFileName(target.Text)) ? "VisiQuickWebLink.ini" : Path.GetFileName(target.Text);
+                            // Invalid text leaves the file name and the initial directory unset
+                            // rather than throwing inside the click handler.
                             initialDir = Path.GetDirectoryName(Path.GetFullPath(target.Text));
                         }
                         catch
