@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 
 namespace VisiQuickWebLink
 {
@@ -552,7 +551,7 @@ namespace VisiQuickWebLink
 
             VqddePathSettings settings = ReadVqddePathSettings(ResolveVqddeIniPath());
             string exePath = ResolveVisiQuickExecutableFromSettings(settings);
-            return !String.IsNullOrEmpty(exePath) && System.IO.File.Exists(exePath) && IsProcessRunning(exePath);
+            return !String.IsNullOrEmpty(exePath) && File.Exists(exePath) && IsProcessRunning(exePath);
         }
 
         /// <summary>
@@ -563,23 +562,23 @@ namespace VisiQuickWebLink
         private string ResolveVisiQuickExecutableFromSettings(VqddePathSettings settings)
         {
             string programPath = settings == null ? "" : ExpandPath(settings.ProgramPath);
-            if (!String.IsNullOrEmpty(programPath) && System.IO.File.Exists(programPath))
+            if (!String.IsNullOrEmpty(programPath) && File.Exists(programPath))
             {
                 return programPath;
             }
 
             string workingDir = settings == null ? "" : ExpandPath(settings.WorkingDirectory);
-            if (!String.IsNullOrEmpty(workingDir) && System.IO.Directory.Exists(workingDir))
+            if (!String.IsNullOrEmpty(workingDir) && Directory.Exists(workingDir))
             {
-                string exePath = System.IO.Path.Combine(workingDir, "VisiQuick.exe");
-                if (System.IO.File.Exists(exePath))
+                string exePath = Path.Combine(workingDir, "VisiQuick.exe");
+                if (File.Exists(exePath))
                 {
                     return exePath;
                 }
 
                 try
                 {
-                    string[] matches = System.IO.Directory.GetFiles(workingDir, "VisiQuick*.exe");
+                    string[] matches = Directory.GetFiles(workingDir, "VisiQuick*.exe");
                     if (matches.Length > 0)
                     {
                         return matches[0];
@@ -591,10 +590,10 @@ namespace VisiQuickWebLink
             }
 
             string configured = ExpandPath(_config.VisiQuickDirectory);
-            if (!String.IsNullOrEmpty(configured) && System.IO.Directory.Exists(configured))
+            if (!String.IsNullOrEmpty(configured) && Directory.Exists(configured))
             {
-                string exePath = System.IO.Path.Combine(configured, "VisiQuick.exe");
-                if (System.IO.File.Exists(exePath))
+                string exePath = Path.Combine(configured, "VisiQuick.exe");
+                if (File.Exists(exePath))
                 {
                     return exePath;
                 }
@@ -620,12 +619,12 @@ namespace VisiQuickWebLink
                 return 0;
             }
 
-            string processName = System.IO.Path.GetFileNameWithoutExtension(exePath);
+            string processName = Path.GetFileNameWithoutExtension(exePath);
             Process[] processes = Process.GetProcessesByName(processName);
             int count = 0;
             try
             {
-                string fullPath = System.IO.Path.GetFullPath(exePath);
+                string fullPath = Path.GetFullPath(exePath);
                 for (int i = 0; i < processes.Length; i++)
                 {
                     try
@@ -679,7 +678,7 @@ namespace VisiQuickWebLink
             string workingDir = settings.WorkingDirectory;
             if (String.IsNullOrEmpty(workingDir) && !String.IsNullOrEmpty(settings.ProgramPath))
             {
-                workingDir = System.IO.Path.GetDirectoryName(settings.ProgramPath);
+                workingDir = Path.GetDirectoryName(settings.ProgramPath);
             }
 
             if (String.IsNullOrEmpty(workingDir))
@@ -687,7 +686,7 @@ namespace VisiQuickWebLink
                 workingDir = _config.VisiQuickDirectory;
             }
             string oldPath = Environment.GetEnvironmentVariable("PATH") ?? "";
-            string combinedPath = BuildSearchPath(baseDir, workingDir, System.IO.Path.GetDirectoryName(dllPath));
+            string combinedPath = BuildSearchPath(baseDir, workingDir, Path.GetDirectoryName(dllPath));
 
             // The DLL search directories are put in front of the existing PATH so dependent DLLs
             // next to vqdde32.dll or VisiQuick are found first. Every exit path below puts the old
@@ -697,7 +696,7 @@ namespace VisiQuickWebLink
                 Environment.SetEnvironmentVariable("PATH", combinedPath + ";" + oldPath);
             }
 
-            if (!String.IsNullOrEmpty(baseDir) && System.IO.Directory.Exists(baseDir))
+            if (!String.IsNullOrEmpty(baseDir) && Directory.Exists(baseDir))
             {
                 SetDllDirectory(baseDir);
             }
@@ -715,7 +714,7 @@ namespace VisiQuickWebLink
             {
                 int firstError = Marshal.GetLastWin32Error();
 
-                if (!String.IsNullOrEmpty(workingDir) && System.IO.Directory.Exists(workingDir))
+                if (!String.IsNullOrEmpty(workingDir) && Directory.Exists(workingDir))
                 {
                     SetDllDirectory(workingDir);
                     _dllHandle = LoadLibrary(dllPath);
@@ -759,10 +758,10 @@ namespace VisiQuickWebLink
             // and the host's current directory are restored even when the native init throws.
             try
             {
-                previousCurrentDirectory = System.IO.Directory.GetCurrentDirectory();
-                if (!String.IsNullOrEmpty(baseDir) && System.IO.Directory.Exists(baseDir))
+                previousCurrentDirectory = Directory.GetCurrentDirectory();
+                if (!String.IsNullOrEmpty(baseDir) && Directory.Exists(baseDir))
                 {
-                    System.IO.Directory.SetCurrentDirectory(baseDir);
+                    Directory.SetCurrentDirectory(baseDir);
                 }
 
                 int initResult;
@@ -800,7 +799,7 @@ namespace VisiQuickWebLink
                 {
                     if (!String.IsNullOrEmpty(previousCurrentDirectory))
                     {
-                        System.IO.Directory.SetCurrentDirectory(previousCurrentDirectory);
+                        Directory.SetCurrentDirectory(previousCurrentDirectory);
                     }
                 }
                 catch
@@ -825,20 +824,20 @@ namespace VisiQuickWebLink
 
             if (!String.IsNullOrEmpty(_installDirectory))
             {
-                candidates.Add(System.IO.Path.Combine(_installDirectory, "vqdde32.dll"));
+                candidates.Add(Path.Combine(_installDirectory, "vqdde32.dll"));
             }
 
             if (!String.IsNullOrEmpty(_config.ConfigDirectory))
             {
-                candidates.Add(System.IO.Path.Combine(_config.ConfigDirectory, "vqdde32.dll"));
+                candidates.Add(Path.Combine(_config.ConfigDirectory, "vqdde32.dll"));
             }
 
             if (!String.IsNullOrEmpty(_installDirectory))
             {
-                DirectoryInfo parent = System.IO.Directory.GetParent(_installDirectory);
+                DirectoryInfo parent = Directory.GetParent(_installDirectory);
                 if (parent != null)
                 {
-                    candidates.Add(System.IO.Path.Combine(parent.FullName, "vqdde32.dll"));
+                    candidates.Add(Path.Combine(parent.FullName, "vqdde32.dll"));
                 }
             }
 
@@ -849,10 +848,10 @@ namespace VisiQuickWebLink
             {
                 string expanded = ExpandPath(candidates[i]);
                 if (!String.IsNullOrEmpty(expanded)
-                    && System.IO.Path.IsPathRooted(expanded)
-                    && System.IO.File.Exists(expanded))
+                    && Path.IsPathRooted(expanded)
+                    && File.Exists(expanded))
                 {
-                    return System.IO.Path.GetFullPath(expanded);
+                    return Path.GetFullPath(expanded);
                 }
             }
 
@@ -868,15 +867,15 @@ namespace VisiQuickWebLink
             string iniPath = ResolveVqddeIniPath();
             if (!String.IsNullOrEmpty(iniPath))
             {
-                return System.IO.Path.GetDirectoryName(iniPath);
+                return Path.GetDirectoryName(iniPath);
             }
 
             if (!String.IsNullOrEmpty(dllPath))
             {
-                return System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(dllPath));
+                return Path.GetDirectoryName(Path.GetFullPath(dllPath));
             }
 
-            if (!String.IsNullOrEmpty(_config.ConfigDirectory) && System.IO.Directory.Exists(_config.ConfigDirectory))
+            if (!String.IsNullOrEmpty(_config.ConfigDirectory) && Directory.Exists(_config.ConfigDirectory))
             {
                 return _config.ConfigDirectory;
             }
@@ -895,20 +894,20 @@ namespace VisiQuickWebLink
 
             if (!String.IsNullOrEmpty(_installDirectory))
             {
-                candidates.Add(System.IO.Path.Combine(_installDirectory, "vqdde32.ini"));
+                candidates.Add(Path.Combine(_installDirectory, "vqdde32.ini"));
             }
 
             if (!String.IsNullOrEmpty(_config.ConfigDirectory))
             {
-                candidates.Add(System.IO.Path.Combine(_config.ConfigDirectory, "vqdde32.ini"));
+                candidates.Add(Path.Combine(_config.ConfigDirectory, "vqdde32.ini"));
             }
 
             for (int i = 0; i < candidates.Count; i++)
             {
                 string expanded = ExpandPath(candidates[i]);
-                if (!String.IsNullOrEmpty(expanded) && System.IO.File.Exists(expanded))
+                if (!String.IsNullOrEmpty(expanded) && File.Exists(expanded))
                 {
-                    return System.IO.Path.GetFullPath(expanded);
+                    return Path.GetFullPath(expanded);
                 }
             }
 
@@ -951,12 +950,12 @@ namespace VisiQuickWebLink
             VqddePathSettings settings = new VqddePathSettings();
             try
             {
-                if (String.IsNullOrEmpty(iniPath) || !System.IO.File.Exists(iniPath))
+                if (String.IsNullOrEmpty(iniPath) || !File.Exists(iniPath))
                 {
                     return settings;
                 }
 
-                string[] lines = System.IO.File.ReadAllLines(iniPath, Encoding.Default);
+                string[] lines = File.ReadAllLines(iniPath, Encoding.Default);
                 Dictionary<string, Dictionary<string, string>> sections = ParseIniSections(lines);
 
                 ApplyVqddeSection(settings, GetSection(sections, "VisiQuickDDE"), "");
@@ -1139,7 +1138,7 @@ namespace VisiQuickWebLink
             for (int i = 0; i < paths.Length; i++)
             {
                 string path = paths[i];
-                if (String.IsNullOrEmpty(path) || !System.IO.Directory.Exists(path))
+                if (String.IsNullOrEmpty(path) || !Directory.Exists(path))
                 {
                     continue;
                 }
