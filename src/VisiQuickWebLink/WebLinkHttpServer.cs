@@ -955,8 +955,8 @@ namespace VisiQuickWebLink
             {
                 _logs.Enqueue(line);
                 // The ring size is read on every call, so a smaller LogRingSize takes effect on
-                // the next log line. 500 is the fallback before any config exists.
-                int maxLines = WebLinkConfig.NormalizeLogRingSize(_config == null ? 500 : _config.LogRingSize);
+                // the next log line. The default size is the fallback before any config exists.
+                int maxLines = WebLinkConfig.NormalizeLogRingSize(_config == null ? WebLinkConfig.DefaultLogRingSize : _config.LogRingSize);
                 while (_logs.Count > maxLines)
                 {
                     _logs.Dequeue();
