@@ -22,7 +22,7 @@ namespace VisiQuickWebLink
         private bool _initialized;
         private readonly object _commandGate = new object();
         private string _lastLoadError = "";
-        private DateTime _lastVqddeInitUtc = DateTime.MinValue;
+        private DateTime _lastVqddeInit = DateTime.MinValue;
         private string _lastGetImageTrace = "";
 
         public VisiQuickBridge(WebLinkConfig config, string installDirectory)
@@ -146,7 +146,7 @@ namespace VisiQuickWebLink
                     + "; machine=" + Environment.MachineName
                     + "; client=" + EmptyForLog(clientName)
                     + "; session=" + Process.GetCurrentProcess().SessionId.ToString(CultureInfo.InvariantCulture)
-                    + "; lastInitUtc=" + (_lastVqddeInitUtc == DateTime.MinValue ? "never" : _lastVqddeInitUtc.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
+                    + "; lastInitUtc=" + (_lastVqddeInit == DateTime.MinValue ? "never" : _lastVqddeInit.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
                     + "; getImageTrace=" + EmptyForLog(_lastGetImageTrace);
             }
             catch (Exception ex)
@@ -514,7 +514,7 @@ namespace VisiQuickWebLink
                 return false;
             }
 
-            if ((DateTime.Now - _lastVqddeInitUtc).TotalSeconds > 45)
+            if ((DateTime.Now - _lastVqddeInit).TotalSeconds > 45)
             {
                 return false;
             }
@@ -787,7 +787,7 @@ namespace VisiQuickWebLink
                 if (initResult >= 0)
                 {
                     _initialized = true;
-                    _lastVqddeInitUtc = DateTime.Now;
+                    _lastVqddeInit = DateTime.Now;
                 }
 
                 return initResult;

@@ -427,14 +427,14 @@ namespace VisiQuickWebLink
 
         private static void AddRow(TableLayoutPanel grid, int row, string label, Control control, Control extra)
         {
-            Label l = new Label();
-            l.Text = label;
-            l.Dock = DockStyle.Fill;
-            l.TextAlign = ContentAlignment.MiddleLeft;
-            l.AutoSize = false;
+            Label caption = new Label();
+            caption.Text = label;
+            caption.Dock = DockStyle.Fill;
+            caption.TextAlign = ContentAlignment.MiddleLeft;
+            caption.AutoSize = false;
             control.Dock = DockStyle.Fill;
             control.Margin = new Padding(3, 2, 3, 2);
-            grid.Controls.Add(l, 0, row);
+            grid.Controls.Add(caption, 0, row);
             grid.Controls.Add(control, 1, row);
             if (extra != null) grid.Controls.Add(extra, 2, row);
         }

@@ -543,7 +543,7 @@ namespace VisiQuickWebLink
                 // ExecuteWithDiagnostics releases the bridge acquired just above, even when
                 // Execute throws.
                 LinkResult result = ExecuteWithDiagnostics(cmd, request, bridge, false);
-                result = TryRecoverGetImageTransportFailure(cmd, request, result);
+                result = LogImageTransportState(cmd, request, result);
                 WriteLinkResult(ctx.Response, result);
             }
             catch (Exception ex)
@@ -631,7 +631,7 @@ namespace VisiQuickWebLink
         /// Only logs a transport failure. No reset happens here, because a reset would close
         /// VisiQuick while the practice software keeps polling.
         /// </summary>
-        private LinkResult TryRecoverGetImageTransportFailure(string cmdName, Dictionary<string, object> request, LinkResult result)
+        private LinkResult LogImageTransportState(string cmdName, Dictionary<string, object> request, LinkResult result)
         {
             if (!String.Equals(cmdName, "GetImage", StringComparison.OrdinalIgnoreCase)
                 || !IsImageTransportFailure(result))
