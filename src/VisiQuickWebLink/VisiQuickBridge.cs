@@ -261,8 +261,8 @@ namespace VisiQuickWebLink
                 };
             }
 
-            int lastResult = -408;
-            string lastText = "";
+            int lastResult;
+            string lastText;
             // The trace is cleared for each GetImage call, so the diagnostics show only the most
             // recent attempt.
             _lastGetImageTrace = "";

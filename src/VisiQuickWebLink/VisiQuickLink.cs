@@ -733,8 +733,7 @@ namespace VisiQuickWebLink
                 return null;
 
             // Require a valid allocation size before locking and copying.
-            UIntPtr rawSize = GlobalSize(handle);
-            ulong size64 = rawSize.ToUInt64();
+            ulong size64 = GlobalSize(handle).ToUInt64();
             if (size64 == 0 || size64 > MaxCopyDataBytes)
                 return null;
 

@@ -531,8 +531,7 @@ namespace VisiQuickWebLink
                 }
                 else
                 {
-                    string commandForLog = VisiQuickCommandBuilder.BuildCommand(request);
-                    Log("VQDDE command: " + commandForLog);
+                    Log("VQDDE command: " + VisiQuickCommandBuilder.BuildCommand(request));
                 }
                 VisiQuickBridge bridge;
                 if (!TryAcquireBridge(out bridge))
@@ -646,8 +645,7 @@ namespace VisiQuickWebLink
                 return result;
             }
 
-            string imageKey = BuildImageTransportFailureKey(request);
-            Log("Image transport failure recorded; automatic reset is disabled to avoid closing VisiQuick during PMS polling. Use the tray action 'Reset VisiQuick connection' if the transport remains stuck. key=" + imageKey);
+            Log("Image transport failure recorded; automatic reset is disabled to avoid closing VisiQuick during PMS polling. Use the tray action 'Reset VisiQuick connection' if the transport remains stuck. key=" + BuildImageTransportFailureKey(request));
             return result;
         }
 
